@@ -10,7 +10,7 @@ namespace ARES.WinForms
     public sealed class ActivationForm : Form
     {
         private const int WM_NCLBUTTONDOWN = 0xA1;
-        private const int HTCAPTION = 0x2;
+        private static readonly IntPtr HTCAPTION = new IntPtr(0x2);
 
         [DllImport("user32.dll")]
         private static extern bool ReleaseCapture();
@@ -266,7 +266,7 @@ namespace ARES.WinForms
                 Size = new Size(380, 36),
                 UseMnemonic = false
             };
-            ThemeHelper.StyleButton(_btnActivate, accent: true, danger: false);
+            ThemeHelper.StyleButton(_btnActivate, isAccent: true, isDanger: false);
             _btnActivate.Click += (s, e) => PerformActivation();
             pnlBody.Controls.Add(_btnActivate);
 
@@ -278,7 +278,7 @@ namespace ARES.WinForms
                 Size = new Size(180, 36),
                 UseMnemonic = false
             };
-            ThemeHelper.StyleButton(_btnCancel, accent: false, danger: false);
+            ThemeHelper.StyleButton(_btnCancel, isAccent: false, isDanger: false);
             _btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
             pnlBody.Controls.Add(_btnCancel);
             y += 46;

@@ -35,6 +35,7 @@ namespace ARES.WinForms
                 string tier = args.Length > 1 ? args[1] : "LIFE";
                 string user = args.Length > 2 ? args[2] : "OPERATOR";
                 string key = LicensingService.Instance.GenerateLicenseKey(tier, user);
+                tier = key.Split('-')[1]; // the tier the key was signed for: an unknown one became LIFE
                 Console.WriteLine();
                 Console.WriteLine("==================================================================");
                 Console.WriteLine("        ARES // OFFICIAL CRYPTOGRAPHIC LICENSE GENERATOR          ");
@@ -63,7 +64,7 @@ namespace ARES.WinForms
                 string key = args[1];
                 string user = args.Length > 2 ? args[2] : "OPERATOR";
                 var result = LicensingService.Instance.ActivateMachine(key, user);
-                Console.WriteLine(result.success ? "ACTIVATION_SUCCESS: " + result.message : "ACTIVATION_FAILED: " + result.message);
+                Console.WriteLine(result.Success ? "ACTIVATION_SUCCESS: " + result.Message : "ACTIVATION_FAILED: " + result.Message);
                 return;
             }
 
@@ -89,7 +90,7 @@ namespace ARES.WinForms
 
                     using (var bmp = new System.Drawing.Bitmap(form.Width, form.Height))
                     {
-                        form.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, form.Width, form.Height));
+                        using (var g = System.Drawing.Graphics.FromImage(bmp)) RenderControlRecursive(form, g, System.Drawing.Point.Empty);
                         string outPath = args.Length > 1 ? args[1] : System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ares_activation.png");
                         bmp.Save(outPath, System.Drawing.Imaging.ImageFormat.Png);
                         Console.WriteLine("SCREENSHOT_SAVED:" + outPath);
@@ -120,7 +121,7 @@ namespace ARES.WinForms
 
                     using (var bmp = new System.Drawing.Bitmap(form.Width, form.Height))
                     {
-                        form.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, form.Width, form.Height));
+                        using (var g = System.Drawing.Graphics.FromImage(bmp)) RenderControlRecursive(form, g, System.Drawing.Point.Empty);
                         
                         string outPath = args.Length > 1 ? args[1] : System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ares_screen.png");
                         bmp.Save(outPath, System.Drawing.Imaging.ImageFormat.Png);

@@ -133,7 +133,7 @@ namespace ARES.WinForms.Services
             if (dwType != 0) return; // RIM_TYPEMOUSE = 0
 
             NativeMethods.QueryPerformanceCounter(out long nowQpc);
-            long nowTick = Environment.TickCount64;
+            long nowTick = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
 
             TotalPacketsCaptured++;
             IsSensorActive = true;
@@ -186,7 +186,7 @@ namespace ARES.WinForms.Services
 
         public void CheckIdleStatus()
         {
-            long currentTick = Environment.TickCount64;
+            long currentTick = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
             if (currentTick - _lastPacketTimeTick > 120)
             {
                 IsSensorActive = false;
