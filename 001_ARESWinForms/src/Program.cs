@@ -221,7 +221,7 @@ namespace ARES.WinForms
                     }
                 }
 
-                Application.Run(new MainForm());
+                Application.Run(new MainForm(showQuickGuide: true));
             }
             finally
             {
