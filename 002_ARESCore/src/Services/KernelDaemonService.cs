@@ -56,7 +56,8 @@ namespace ARES.Core.Services
             // This undoes the timeBeginPeriod made on the worker thread, and releases the 0.5 ms
             // NtSetTimerResolution request.
             NativeMethods.TimeEndPeriod(1);
-            NativeMethods.NtSetTimerResolution(156250, false, out _);
+            NativeMethods.NtSetTimerResolution(156250, false, out uint releasedRes);
+            _currentResolutionMs = releasedRes / 10000.0;
         }
 
         private void GovernorLoop(object? tokenObj)
