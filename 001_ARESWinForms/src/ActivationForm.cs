@@ -74,6 +74,7 @@ namespace ARES.WinForms
             var lblTtl = new Label
             {
                 Text = "ARES // LICENSE ACTIVATION & HARDWARE BINDING",
+                UseMnemonic = false,
                 Font = new Font("Segoe UI", 9F, FontStyle.Bold),
                 ForeColor = Color.FromArgb(242, 242, 242),
                 AutoSize = false,
@@ -139,6 +140,7 @@ namespace ARES.WinForms
             var lblHwidHead = new Label
             {
                 Text = "MACHINE HWID (TIED TO YOUR MOTHERBOARD & CPU):",
+                UseMnemonic = false,
                 Font = new Font("Segoe UI", 7.5F, FontStyle.Bold),
                 ForeColor = Color.FromArgb(160, 160, 160),
                 Location = new Point(24, y),
