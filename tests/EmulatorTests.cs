@@ -46,14 +46,25 @@ namespace ARES.Tests
 
         private Process StartPlayer(string instance)
         {
-            var p = Process.Start(new ProcessStartInfo(Path.Combine(Support.RepoRoot, "stubs", "build", "HD-Player.exe"), "--instance " + instance) { UseShellExecute = false, RedirectStandardOutput = true })!;
+            var p = Process.Start(new ProcessStartInfo(PlayerStandIn, "--instance " + instance) { UseShellExecute = false, RedirectStandardOutput = true })!;
             _players.Add(p);
             p.StandardOutput.ReadLine();
             return p;
         }
 
-        private Dictionary<string, string> ConfValues() =>
-            File.ReadAllLines(Conf).Where(l => l.Contains("=")).ToDictionary(l => l.Substring(0, l.IndexOf('=')), l => l.Substring(l.IndexOf('=') + 1).Trim('"'));
+        private Dictionary<string, string> ConfValues() => ConfValuesFrom(File.ReadAllText(Conf));
+
+        private static Dictionary<string, string> ConfValuesFrom(string text) =>
+            text.Split('\n').Where(l => l.Contains("=")).ToDictionary(l => l.Substring(0, l.IndexOf('=')), l => l.Substring(l.IndexOf('=') + 1).Trim('"'));
+
+        private static string PlayerStandIn => Path.Combine(Support.RepoRoot, "stubs", "build", "HD-Player.exe");
+
+        private string CopyPlayerIntoDataDir()
+        {
+            string exe = Path.Combine(_dataDir, "HD-Player.exe");
+            File.Copy(PlayerStandIn, exe);
+            return exe;
+        }
 
         [Fact]
         public void Discovery_ListsInstancesWithDisplayNamesFromRegistryDataDir()
@@ -92,8 +103,7 @@ namespace ARES.Tests
             Assert.Equal(Conf, fromConf.ConfFilePath);
             Assert.Equal(Bstk(fromConf.InstanceKey), fromConf.BstkFilePath);
 
-            string exe = Path.Combine(_dataDir, "HD-Player.exe");
-            File.Copy(Path.Combine(Support.RepoRoot, "stubs", "build", "HD-Player.exe"), exe);
+            string exe = CopyPlayerIntoDataDir();
             var fromExe = discovery.CreateCustomInstance(exe);
             Assert.Equal(exe, fromExe.ExecutablePath);
             Assert.Equal(Conf, fromExe.ConfFilePath);
@@ -207,14 +217,10 @@ namespace ARES.Tests
             Assert.False(_vault.IsSpecCtrlDisabled(target));
         }
 
-        private static Dictionary<string, string> ConfValuesFrom(string text) =>
-            text.Split('\n').Where(l => l.Contains("=")).ToDictionary(l => l.Substring(0, l.IndexOf('=')), l => l.Substring(l.IndexOf('=') + 1).Trim('"'));
-
         [Fact]
         public void Launch_StartsPlayerWithInstanceArgument()
         {
-            string exe = Path.Combine(_dataDir, "HD-Player.exe");
-            File.Copy(Path.Combine(Support.RepoRoot, "stubs", "build", "HD-Player.exe"), exe);
+            string exe = CopyPlayerIntoDataDir();
             var target = new EmulatorDiscoveryService().CreateCustomInstance(Bstk("Nougat32"));
             target.ExecutablePath = exe;
             try
