@@ -70,11 +70,16 @@ namespace ARES.Tests
         public void Discovery_ListsInstancesWithDisplayNamesFromRegistryDataDir()
         {
             using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\BlueStacks_msi5"))
+            {
                 key.SetValue("DataDir", _dataDir);
+                key.SetValue("UserDefinedDir", Path.Combine(_dataDir, "Engine"));
+            }
             try
             {
-                var found = new EmulatorDiscoveryService().DiscoverInstances().Where(i => i.UserDataDir == _dataDir).ToList();
+                // The data folder and its Engine folder are both candidates: each VM is listed once.
+                var found = new EmulatorDiscoveryService().DiscoverInstances().Where(i => i.BstkFilePath.StartsWith(_dataDir)).ToList();
                 Assert.Equal(2, found.Count);
+                Assert.All(found, i => Assert.Equal("BlueStacks_msi5", i.Flavor));
                 Assert.Equal("Pie64_5", found[0].InstanceKey);
                 Assert.Equal("MSI App Player 5 - Pie64_5 (Pie 64-bit) [/]", found[0].DisplayName);
                 Assert.Equal("MSI App Player 5 - Nougat32 (Nougat 32-bit) [/]", found[1].ToString());

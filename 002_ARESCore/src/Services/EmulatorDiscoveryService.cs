@@ -228,8 +228,9 @@ namespace ARES.Core.Services
 
                 var engineDir = Path.Combine(candidate, "Engine");
                 // When the candidate is itself an Engine folder, its own subfolders are treated as
-                // the VM folders.
-                if (!Directory.Exists(engineDir) && folderName.Equals("Engine", StringComparison.OrdinalIgnoreCase))
+                // the VM folders, unless its parent is a candidate too and lists them already.
+                if (!Directory.Exists(engineDir) && folderName.Equals("Engine", StringComparison.OrdinalIgnoreCase) &&
+                    !discoveredDirs.Contains(Directory.GetParent(candidate)?.FullName ?? ""))
                 {
                     engineDir = candidate;
                 }
@@ -282,9 +283,8 @@ namespace ARES.Core.Services
                         // Try to resolve the associated executable
                         var exePath = ResolveHdPlayerExecutable(folderName);
 
-                        // The same VM can be listed more than once when its data folder and its
-                        // Engine folder are both candidates. That happens when the Engine folder
-                        // was added directly and a conf file sits above it.
+                        // A VM is listed once even when its data folder and its Engine folder are
+                        // both candidates, under the data folder's flavor.
                         instances.Add(new EmulatorInstanceInfo
                         {
                             InstanceKey = vmKey,
