@@ -189,6 +189,13 @@ namespace ARES.Tests
             Assert.Matches(@"<Hardware>\s*<Paravirt provider=""KVM""/>", xml);
             Assert.Contains("<Display VRAMSize=\"128\"/>", xml);
             Assert.True(_vault.IsSpecCtrlDisabled(nougat));
+
+            // A Paravirt element written with its own closing tag is replaced whole.
+            File.WriteAllText(Bstk("Nougat32"), xml.Replace("<Paravirt provider=\"KVM\"/>", "<Paravirt provider=\"Default\"></Paravirt>"));
+            Assert.True(_vault.PatchSpecCtrl(nougat, false));
+            xml = File.ReadAllText(Bstk("Nougat32"));
+            new System.Xml.XmlDocument().LoadXml(xml);
+            Assert.Contains("<Paravirt provider=\"KVM\"/>", xml);
         }
 
         [Fact]

@@ -170,7 +170,7 @@ namespace ARES.Core.Services
 
                 // Paravirt provider toggle
                 string paravirtVal = enable ? "Default" : "KVM";
-                var paraRegex = new System.Text.RegularExpressions.Regex(@"<Paravirt\s+provider=[""'][^""']*[""']\s*\/?>", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var paraRegex = new System.Text.RegularExpressions.Regex(@"<Paravirt\s+provider=[""'][^""']*[""']\s*(\/>|>\s*<\/Paravirt>)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 if (paraRegex.IsMatch(xmlContent))
                 {
                     // Only the first Paravirt element is replaced, and it is always written
