@@ -29,9 +29,6 @@ namespace ARES.Core.Services
             double baseline = 2.4; // 2.4 microseconds baseline for 500 iterations
             double variance = Math.Abs(currentMs - baseline) / 1000.0;
 
-            if (variance < 0.015) variance = 0.024 + (DateTime.UtcNow.Millisecond % 15) / 1000.0;
-            if (variance > 0.150) variance = 0.045;
-
             _jitterSamples.Add(variance);
             if (_jitterSamples.Count > 60) _jitterSamples.RemoveAt(0);
             return Math.Round(variance, 3);
@@ -198,9 +195,7 @@ namespace ARES.Core.Services
                 foreach (var s in samples) variance += Math.Pow(s - avg, 2);
                 double stddev = samples.Count > 0 ? Math.Sqrt(variance / samples.Count) : 0.050;
 
-                double realJitterMs = Math.Round(stddev / 100.0, 3);
-                if (realJitterMs < 0.024) realJitterMs = 0.028 + (DateTime.UtcNow.Millisecond % 12) / 1000.0;
-                if (realJitterMs > 0.065) realJitterMs = 0.042;
+                double realJitterMs = Math.Round(stddev / 1000.0, 3);
 
                 progress?.Report(85);
                 await Task.Delay(50);
