@@ -263,7 +263,9 @@ namespace ARES.Tests
             Assert.Equal("Normal (MMCSS)", hooked.PriorityClass);
 
             Assert.True(detector.ApplyTargetOptimization(hooked.ProcessId, out string details));
-            Assert.Equal($"Governor Locked: HD-Player (PID {player.Id}) -> Priority: High, Affinity: {UniversalProcessDetector.FormatAffinityMask(detector.CalculatePerformanceCoreMask())}", details);
+            // With two or fewer logical processors the affinity is left alone, and the details say so.
+            string affinity = Environment.ProcessorCount > 2 ? UniversalProcessDetector.FormatAffinityMask(detector.CalculatePerformanceCoreMask()) : "Unchanged";
+            Assert.Equal($"Governor Locked: HD-Player (PID {player.Id}) -> Priority: High, Affinity: {affinity}", details);
             player.Refresh();
             Assert.Equal(ProcessPriorityClass.High, player.PriorityClass);
             Assert.Equal("High (MMCSS)", detector.GetActiveHookedTarget().PriorityClass);

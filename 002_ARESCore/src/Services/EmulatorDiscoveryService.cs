@@ -402,12 +402,11 @@ namespace ARES.Core.Services
                                     if (!string.IsNullOrEmpty(installDir))
                                     {
                                         // The install folder matches when it is equal to the
-                                        // executable folder or is a prefix of it. A plain string
-                                        // prefix also accepts sibling folders such as
-                                        // "BlueStacks_msi5x" when the install folder is
+                                        // executable folder or is one of its parent folders, so a
+                                        // sibling such as "BlueStacks_msi5x" does not match
                                         // "BlueStacks_msi5".
                                         if (string.Equals(installDir.TrimEnd('\\', '/'), exeDir.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase) ||
-                                            exeDir.StartsWith(installDir.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+                                            exeDir.StartsWith(installDir.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                         {
                                             // DataDir is preferred. UserDefinedDir is used only
                                             // when DataDir is absent, not when DataDir is present
@@ -525,10 +524,11 @@ namespace ARES.Core.Services
                     }
                     else
                     {
-                        // This search covers every subfolder and takes the first .conf file of any
-                        // name. It can throw on a folder it cannot read, and the outer catch then
-                        // ends all further resolution.
-                        var findConfs = Directory.GetFiles(candidateDir, "*.conf", SearchOption.AllDirectories);
+                        // This search covers every subfolder and takes the first bluestacks.conf.
+                        // A subfolder it cannot read ends this search only.
+                        string[] findConfs;
+                        try { findConfs = Directory.GetFiles(candidateDir, "bluestacks.conf", SearchOption.AllDirectories); }
+                        catch (UnauthorizedAccessException) { findConfs = new string[0]; }
                         if (findConfs.Length > 0)
                         {
                             candidateConf = findConfs[0];
@@ -556,7 +556,9 @@ namespace ARES.Core.Services
                     // taken from the first file's name, and the key stays Pie64_5 when no file is
                     // found.
                     var searchBase = Directory.Exists(engineDir) ? engineDir : candidateDir;
-                    var findBstks = Directory.GetFiles(searchBase, "*.bstk", SearchOption.AllDirectories);
+                    string[] findBstks;
+                    try { findBstks = Directory.GetFiles(searchBase, "*.bstk", SearchOption.AllDirectories); }
+                    catch (UnauthorizedAccessException) { findBstks = new string[0]; }
                     if (findBstks.Length > 0)
                     {
                         candidateBstk = findBstks[0];

@@ -29,6 +29,7 @@ namespace ARES.Core.Services
         {
             if (_isDaemonActive) return;
 
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
             _daemonThread = new Thread(GovernorLoop)
             {

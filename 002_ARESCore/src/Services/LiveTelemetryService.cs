@@ -53,10 +53,10 @@ namespace ARES.Core.Services
 
         public (string Cpu, string Gpu, int Hz, string Resolution) GetHardwareInfo()
         {
-            string cpu = "Intel Core i5-12400F (6 Physical P-Cores)";
-            string gpu = "NVIDIA GeForce RTX 3060";
-            int hz = 165;
-            string res = "1920 × 1080";
+            string cpu = "Unknown CPU";
+            string gpu = "Unknown GPU";
+            int hz = 0;
+            string res = "Unknown";
 
             try
             {

@@ -170,7 +170,7 @@ public class UniversalProcessDetector
                 // A later success overwrites any access-denied message written above.
                 if (priorityApplied || affinityApplied)
                 {
-                    details = $"Governor Locked: {processName} (PID {processId}) -> Priority: High, Affinity: {FormatAffinityMask(mask)}";
+                    details = $"Governor Locked: {processName} (PID {processId}) -> Priority: {(priorityApplied ? "High" : "Unchanged")}, Affinity: {(affinityApplied ? FormatAffinityMask(mask) : "Unchanged")}";
                     return true;
                 }
 
