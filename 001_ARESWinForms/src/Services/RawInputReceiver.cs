@@ -163,7 +163,9 @@ namespace ARES.WinForms.Services
                     foreach (double rate in _recentRates) sumRates += rate;
                     RollingAvgHz = sumRates / _recentRates.Count;
 
-                    double avgIntervalMs = 1000.0 / RollingAvgHz;
+                    double avgIntervalMs = 0.0;
+                    foreach (double interval in _recentIntervals) avgIntervalMs += interval;
+                    avgIntervalMs /= _recentIntervals.Count;
                     double sumSqDiff = 0.0;
                     foreach (double interval in _recentIntervals)
                     {
