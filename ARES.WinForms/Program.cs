@@ -23,12 +23,12 @@ namespace ARES.WinForms
         {
             ApplicationConfiguration.Initialize();
             
-            // 1. GLOBAL EXCEPTION CRASH TRAP: Prevents silent exits
+            // GLOBAL EXCEPTION CRASH TRAP: Prevents silent exits
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             Application.ThreadException += (s, e) => LogCrashAndAlert(e.Exception, "UI Thread");
             AppDomain.CurrentDomain.UnhandledException += (s, e) => LogCrashAndAlert(e.ExceptionObject as Exception, "AppDomain");
 
-            // 2. HEADLESS CRYPTOGRAPHIC KEYGEN (USED TO GENERATE OFFLINE KEYS FOR TEAM)
+            // HEADLESS CRYPTOGRAPHIC KEYGEN (USED TO GENERATE OFFLINE KEYS FOR TEAM)
             if (args.Length > 0 && args[0].Equals("--keygen", StringComparison.OrdinalIgnoreCase))
             {
                 if (!AttachConsole(-1)) AllocConsole();
@@ -49,7 +49,7 @@ namespace ARES.WinForms
                 return;
             }
 
-            // 3. READ MACHINE HWID
+            // READ MACHINE HWID
             if (args.Length > 0 && args[0].Equals("--hwid", StringComparison.OrdinalIgnoreCase))
             {
                 if (!AttachConsole(-1)) AllocConsole();
@@ -57,7 +57,7 @@ namespace ARES.WinForms
                 return;
             }
 
-            // 4. SILENT CLI ACTIVATION
+            // SILENT CLI ACTIVATION
             if (args.Length > 1 && args[0].Equals("--activate", StringComparison.OrdinalIgnoreCase))
             {
                 if (!AttachConsole(-1)) AllocConsole();
@@ -68,7 +68,7 @@ namespace ARES.WinForms
                 return;
             }
 
-            // 5. SCREENSHOT ACTIVATION DIALOG
+            // SCREENSHOT ACTIVATION DIALOG
             if (args.Length > 0 && args[0].Equals("--screenshot-activation", StringComparison.OrdinalIgnoreCase))
             {
                 using (var form = new ActivationForm())
@@ -100,7 +100,7 @@ namespace ARES.WinForms
                 }
             }
 
-            // 6. OFFLINE OPERATIONAL SCREENSHOT CAPTURE
+            // OFFLINE OPERATIONAL SCREENSHOT CAPTURE
             if (args.Length > 0 && args[0] == "--screenshot")
             {
                 using (var form = new MainForm())
@@ -170,7 +170,7 @@ namespace ARES.WinForms
                     return;
                 }
 
-                // 3. ADMINISTRATOR ELEVATION
+                // ADMINISTRATOR ELEVATION
                 if (!IsRunningAsAdministrator())
                 {
                     DialogResult result = MessageBox.Show(
@@ -184,10 +184,9 @@ namespace ARES.WinForms
                     {
                         try
                         {
-                            var exePath = Application.ExecutablePath;
                             var startInfo = new ProcessStartInfo
                             {
-                                FileName = Environment.ProcessPath ?? exePath,
+                                FileName = Environment.ProcessPath ?? Application.ExecutablePath,
                                 UseShellExecute = true,
                                 Verb = "runas"
                             };
@@ -209,7 +208,7 @@ namespace ARES.WinForms
                     return;
                 }
 
-                // 4. ACTIVATION GUARD: Show activation dialog if license is not active
+                // ACTIVATION GUARD: Show activation dialog if license is not active
                 if (!LicensingService.Instance.IsActivated())
                 {
                     using (var activationForm = new ActivationForm())
