@@ -25,13 +25,13 @@ namespace ARES.Core.Services
             for (int i = 0; i < 500; i++) dummySum += i;
             NativeMethods.QueryPerformanceCounter(out long end);
 
-            double currentMs = (end - start) * 1000000.0 / frequency;
+            double currentUs = (end - start) * 1000000.0 / frequency;
             double baseline = 2.4; // 2.4 microseconds baseline for 500 iterations
-            double variance = Math.Abs(currentMs - baseline) / 1000.0;
+            double deviationMs = Math.Abs(currentUs - baseline) / 1000.0;
 
-            _jitterSamples.Add(variance);
+            _jitterSamples.Add(deviationMs);
             if (_jitterSamples.Count > 60) _jitterSamples.RemoveAt(0);
-            return Math.Round(variance, 3);
+            return Math.Round(deviationMs, 3);
         }
 
         public void RegisterMouseMovement()
@@ -85,7 +85,7 @@ namespace ARES.Core.Services
                 devMode.dmSize = (short)Marshal.SizeOf(devMode);
                 if (NativeMethods.EnumDisplaySettings(null, -1, ref devMode))
                 {
-                    if (devMode.dmDisplayFrequency > 30) hz = (int)devMode.dmDisplayFrequency;
+                    if (devMode.dmDisplayFrequency > 30) hz = devMode.dmDisplayFrequency;
                     if (devMode.dmPelsWidth > 640 && devMode.dmPelsHeight > 480)
                     {
                         res = $"{devMode.dmPelsWidth} × {devMode.dmPelsHeight}";
