@@ -200,10 +200,10 @@ public class UniversalProcessDetector
         if (coreCount >= 64) return new IntPtr(unchecked((long)0xFFFFFFFFFFFFFFFF));
 
         // With 4 or fewer threads every thread is kept: 4 gives (1<<4)-1 = 0xF.
-        if (coreCount <= 4) return new IntPtr(((long)1 << coreCount) - 1);
+        if (coreCount <= 4) return new IntPtr((1L << coreCount) - 1);
 
-        bool isAmdRyzen = false;
-        bool isIntelUltra = false;
+        bool isAmd = false;
+        bool isIntel = false;
         string cpuName = string.Empty;
 
         try
@@ -220,12 +220,12 @@ public class UniversalProcessDetector
                     cpuName.Contains("AMD", StringComparison.OrdinalIgnoreCase) ||
                     cpuName.Contains("Ryzen", StringComparison.OrdinalIgnoreCase))
                 {
-                    isAmdRyzen = true;
+                    isAmd = true;
                 }
                 else if ((vendor != null && vendor.Contains("GenuineIntel", StringComparison.OrdinalIgnoreCase)) ||
                          cpuName.Contains("Intel", StringComparison.OrdinalIgnoreCase))
                 {
-                    isIntelUltra = true;
+                    isIntel = true;
                 }
             }
         }
@@ -233,18 +233,18 @@ public class UniversalProcessDetector
 
         // 🔥 AMD RYZEN HIGH-THREAD PRECISION MAP
         // 24 threads: isolate threads 0-11; larger parts: threads 0-15
-        if (isAmdRyzen && coreCount >= 24)
+        if (isAmd && coreCount >= 24)
         {
             // 0xFFF is threads 0-11 and 0xFFFF is threads 0-15.
             return coreCount == 24 ? new IntPtr(0xFFF) : new IntPtr(0xFFFF);
         }
 
         // 🔥 INTEL 12th/13th/14th GEN & CORE ULTRA HYBRID MAP
-        if (isIntelUltra && (cpuName.Contains("12th Gen", StringComparison.OrdinalIgnoreCase) ||
-                             cpuName.Contains("13th Gen", StringComparison.OrdinalIgnoreCase) ||
-                             cpuName.Contains("14th Gen", StringComparison.OrdinalIgnoreCase) ||
-                             cpuName.Contains("Core Ultra", StringComparison.OrdinalIgnoreCase) ||
-                             coreCount == 14 || coreCount == 16 || coreCount == 20 || coreCount == 24 || coreCount == 28 || coreCount == 32))
+        if (isIntel && (cpuName.Contains("12th Gen", StringComparison.OrdinalIgnoreCase) ||
+                        cpuName.Contains("13th Gen", StringComparison.OrdinalIgnoreCase) ||
+                        cpuName.Contains("14th Gen", StringComparison.OrdinalIgnoreCase) ||
+                        cpuName.Contains("Core Ultra", StringComparison.OrdinalIgnoreCase) ||
+                        coreCount == 14 || coreCount == 16 || coreCount == 20 || coreCount == 24 || coreCount == 28 || coreCount == 32))
         {
             // Up to 20 threads: threads 0-11; above: threads 0-15
             return coreCount <= 20 ? new IntPtr(0xFFF) : new IntPtr(0xFFFF);
@@ -256,7 +256,7 @@ public class UniversalProcessDetector
         if (coreCount == 16) return new IntPtr(0x5555);
 
         // For 5-63 threads the result is every thread, e.g. 10 gives 0x3FF.
-        return new IntPtr(((long)1 << coreCount) - 1);
+        return new IntPtr((1L << coreCount) - 1);
     }
 
     /// <summary>
@@ -356,7 +356,7 @@ public class UniversalProcessDetector
         if (mask == 0) return "Offline / None";
 
         int count = Environment.ProcessorCount;
-        long fullMask = (count >= 64) ? unchecked((long)0xFFFFFFFFFFFFFFFF) : ((long)1 << count) - 1;
+        long fullMask = (count >= 64) ? unchecked((long)0xFFFFFFFFFFFFFFFF) : (1L << count) - 1;
 
         // A mask with all 64 bits set counts as all cores even on machines with fewer threads.
         if (mask == fullMask || mask == unchecked((long)0xFFFFFFFFFFFFFFFF)) return $"All Cores (0x{mask:X})";
