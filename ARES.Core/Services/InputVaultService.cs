@@ -4,6 +4,7 @@ using System.Text;
 using System.Diagnostics;
 using System.Management;
 using System.Text.RegularExpressions;
+using ARES.Core.Common;
 using ARES.Core.Models;
 using Microsoft.Win32;
 
@@ -28,7 +29,7 @@ namespace ARES.Core.Services
             {
                 try
                 {
-                    var processes = System.Diagnostics.Process.GetProcessesByName(name);
+                    var processes = Process.GetProcessesByName(name);
                     if (processes != null && processes.Length > 0)
                     {
                         runningProcessName = name + ".exe";
@@ -58,7 +59,7 @@ namespace ARES.Core.Services
             {
                 try
                 {
-                    var processes = System.Diagnostics.Process.GetProcessesByName(name);
+                    var processes = Process.GetProcessesByName(name);
                     foreach (var p in processes)
                     {
                         // Disposes each Process handle whether or not closing it succeeded.
@@ -94,22 +95,22 @@ namespace ARES.Core.Services
             try
             {
                 var exePath = target?.ExecutablePath ?? "";
-                if (string.IsNullOrWhiteSpace(exePath) || !System.IO.File.Exists(exePath))
+                if (string.IsNullOrWhiteSpace(exePath) || !File.Exists(exePath))
                 {
                     exePath = EmulatorDiscoveryService.ResolveHdPlayerExecutable(target?.Flavor ?? "BlueStacks_msi5");
                 }
 
-                if (!string.IsNullOrWhiteSpace(exePath) && System.IO.File.Exists(exePath))
+                if (!string.IsNullOrWhiteSpace(exePath) && File.Exists(exePath))
                 {
                     // The instance argument is added only when InstanceKey is non-blank. Otherwise
                     // the player starts with no arguments.
                     var instanceArg = !string.IsNullOrWhiteSpace(target?.InstanceKey) ? $"--instance {target.InstanceKey}" : "";
-                    var psi = new System.Diagnostics.ProcessStartInfo(exePath, instanceArg)
+                    var psi = new ProcessStartInfo(exePath, instanceArg)
                     {
                         UseShellExecute = true,
-                        WorkingDirectory = System.IO.Path.GetDirectoryName(exePath) ?? ""
+                        WorkingDirectory = Path.GetDirectoryName(exePath) ?? ""
                     };
-                    using (var started = System.Diagnostics.Process.Start(psi))
+                    using (var started = Process.Start(psi))
                     {
                         return started != null;
                     }
@@ -127,7 +128,7 @@ namespace ARES.Core.Services
         /// </summary>
         public bool PatchSpecCtrl(EmulatorInstanceInfo target, bool enable = false)
         {
-            if (target == null || string.IsNullOrWhiteSpace(target.BstkFilePath) || !System.IO.File.Exists(target.BstkFilePath))
+            if (target == null || string.IsNullOrWhiteSpace(target.BstkFilePath) || !File.Exists(target.BstkFilePath))
                 return false;
 
             try
@@ -136,7 +137,7 @@ namespace ARES.Core.Services
                 string boolStr = enable ? "true" : "false";
                 string targetTag = $"<SpecCtrl enabled=\"{boolStr}\"/>";
 
-                var specRegex = new System.Text.RegularExpressions.Regex(@"<SpecCtrl\s+enabled=[""'](true|false)[""']\s*(\/>|>\s*<\/SpecCtrl>)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var specRegex = new Regex(@"<SpecCtrl\s+enabled=[""'](true|false)[""']\s*(\/>|>\s*<\/SpecCtrl>)", RegexOptions.IgnoreCase);
                 if (specRegex.IsMatch(xmlContent))
                 {
                     // Only the first SpecCtrl element is rewritten and any later duplicates are
@@ -153,14 +154,14 @@ namespace ARES.Core.Services
                     // With no SpecCtrl present, it goes before the first </CPU>. If there is no
                     // CPU section, a new CPU block with count 4 is put before </Hardware>. If
                     // neither tag exists, nothing is inserted.
-                    var cpuClosingRegex = new System.Text.RegularExpressions.Regex(@"(<\/CPU>)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var cpuClosingRegex = new Regex(@"(<\/CPU>)", RegexOptions.IgnoreCase);
                     if (cpuClosingRegex.IsMatch(xmlContent))
                     {
                         xmlContent = cpuClosingRegex.Replace(xmlContent, "  " + targetTag + "\n      $1", 1);
                     }
                     else
                     {
-                        var hwClosingRegex = new System.Text.RegularExpressions.Regex(@"(<\/Hardware>)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        var hwClosingRegex = new Regex(@"(<\/Hardware>)", RegexOptions.IgnoreCase);
                         if (hwClosingRegex.IsMatch(xmlContent))
                         {
                             xmlContent = hwClosingRegex.Replace(xmlContent, "    <CPU count=\"4\">\n        " + targetTag + "\n      </CPU>\n    $1", 1);
@@ -170,7 +171,7 @@ namespace ARES.Core.Services
 
                 // Paravirt provider toggle
                 string paravirtVal = enable ? "Default" : "KVM";
-                var paraRegex = new System.Text.RegularExpressions.Regex(@"<Paravirt\s+provider=[""'][^""']*[""']\s*(\/>|>\s*<\/Paravirt>)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var paraRegex = new Regex(@"<Paravirt\s+provider=[""'][^""']*[""']\s*(\/>|>\s*<\/Paravirt>)", RegexOptions.IgnoreCase);
                 if (paraRegex.IsMatch(xmlContent))
                 {
                     // Only the first Paravirt element is replaced, and it is always written
@@ -180,7 +181,7 @@ namespace ARES.Core.Services
                 else if (!enable)
                 {
                     // Add KVM paravirtualization if not present under Hardware
-                    var hwRegex = new System.Text.RegularExpressions.Regex(@"(<Hardware[^>]*>)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var hwRegex = new Regex(@"(<Hardware[^>]*>)", RegexOptions.IgnoreCase);
                     if (hwRegex.IsMatch(xmlContent))
                     {
                         xmlContent = hwRegex.Replace(xmlContent, "$1\n      <Paravirt provider=\"KVM\"/>", 1);
@@ -189,7 +190,7 @@ namespace ARES.Core.Services
 
                 // VRAM size toggle
                 string vramVal = enable ? "32" : "128";
-                var vramRegex = new System.Text.RegularExpressions.Regex(@"VRAMSize=[""']\d+[""']", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var vramRegex = new Regex(@"VRAMSize=[""']\d+[""']", RegexOptions.IgnoreCase);
                 if (vramRegex.IsMatch(xmlContent))
                 {
                     // Every VRAMSize attribute in the file is replaced, not just the first.
@@ -198,7 +199,7 @@ namespace ARES.Core.Services
                 else if (!enable)
                 {
                     // The attribute goes onto the first Display tag, before its "/>" or ">".
-                    var displayRegex = new System.Text.RegularExpressions.Regex(@"(<Display\b[^>]*?)(\/?>)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var displayRegex = new Regex(@"(<Display\b[^>]*?)(\/?>)", RegexOptions.IgnoreCase);
                     if (displayRegex.IsMatch(xmlContent))
                     {
                         xmlContent = displayRegex.Replace(xmlContent, "$1 VRAMSize=\"128\"$2", 1);
@@ -222,13 +223,13 @@ namespace ARES.Core.Services
         /// </summary>
         public bool IsSpecCtrlDisabled(EmulatorInstanceInfo target)
         {
-            if (target == null || string.IsNullOrWhiteSpace(target.BstkFilePath) || !System.IO.File.Exists(target.BstkFilePath))
+            if (target == null || string.IsNullOrWhiteSpace(target.BstkFilePath) || !File.Exists(target.BstkFilePath))
                 return false;
 
             try
             {
                 string xmlContent = File.ReadAllText(target.BstkFilePath);
-                return System.Text.RegularExpressions.Regex.IsMatch(xmlContent, @"<SpecCtrl\s+enabled=[""']false[""']\s*(\/>|>\s*<\/SpecCtrl>)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                return Regex.IsMatch(xmlContent, @"<SpecCtrl\s+enabled=[""']false[""']\s*(\/>|>\s*<\/SpecCtrl>)", RegexOptions.IgnoreCase);
             }
             catch
             {
@@ -269,8 +270,8 @@ namespace ARES.Core.Services
         {
             try
             {
-                var screenWidth = ARES.Core.Common.NativeMethods.GetSystemMetrics(0);
-                var screenHeight = ARES.Core.Common.NativeMethods.GetSystemMetrics(1);
+                var screenWidth = NativeMethods.GetSystemMetrics(0);
+                var screenHeight = NativeMethods.GetSystemMetrics(1);
                 if (screenWidth > 0 && screenHeight > 0)
                 {
                     if (screenWidth <= 1400 || screenHeight <= 800)
@@ -288,7 +289,7 @@ namespace ARES.Core.Services
         /// </summary>
         public bool ApplyCompleteConfOverclock(EmulatorInstanceInfo target)
         {
-            if (target == null || string.IsNullOrWhiteSpace(target.ConfFilePath) || !System.IO.File.Exists(target.ConfFilePath))
+            if (target == null || string.IsNullOrWhiteSpace(target.ConfFilePath) || !File.Exists(target.ConfFilePath))
                 return false;
 
             if (IsBlueStacksRunning(out _))
@@ -303,91 +304,89 @@ namespace ARES.Core.Services
 
                 int dynamicRam = GetDynamicVmRamMb();
                 int dynamicCpu = GetDynamicVmCpuCores();
-                var fb = GetDynamicFramebufferResolution();
-                int dynamicWidth = fb.Width;
-                int dynamicHeight = fb.Height;
+                var (dynamicWidth, dynamicHeight) = GetDynamicFramebufferResolution();
 
                 // The global patterns are unanchored, so they replace every key ending in that
                 // name, whatever its prefix. A key that is absent is appended under the prefix
                 // shown.
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, "astc_decoding_mode=\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, "astc_decoding_mode=\"[^\"]*\"", "astc_decoding_mode=\"disabled\"");
+                if (Regex.IsMatch(content, "astc_decoding_mode=\"[^\"]*\""))
+                    content = Regex.Replace(content, "astc_decoding_mode=\"[^\"]*\"", "astc_decoding_mode=\"disabled\"");
                 else
                     content += "\nbst.feature.astc_decoding_mode=\"disabled\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, "qt_renderer=\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, "qt_renderer=\"[^\"]*\"", "qt_renderer=\"Software\"");
+                if (Regex.IsMatch(content, "qt_renderer=\"[^\"]*\""))
+                    content = Regex.Replace(content, "qt_renderer=\"[^\"]*\"", "qt_renderer=\"Software\"");
                 else
                     content += "\nbst.feature.qt_renderer=\"Software\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, "enable_gamepad_detection=\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, "enable_gamepad_detection=\"[^\"]*\"", "enable_gamepad_detection=\"0\"");
+                if (Regex.IsMatch(content, "enable_gamepad_detection=\"[^\"]*\""))
+                    content = Regex.Replace(content, "enable_gamepad_detection=\"[^\"]*\"", "enable_gamepad_detection=\"0\"");
                 else
                     content += "\nbst.enable_gamepad_detection=\"0\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, "enable_gamepad_vibration=\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, "enable_gamepad_vibration=\"[^\"]*\"", "enable_gamepad_vibration=\"0\"");
+                if (Regex.IsMatch(content, "enable_gamepad_vibration=\"[^\"]*\""))
+                    content = Regex.Replace(content, "enable_gamepad_vibration=\"[^\"]*\"", "enable_gamepad_vibration=\"0\"");
                 else
                     content += "\nbst.enable_gamepad_vibration=\"0\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, "enable_native_gamepad=\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, "enable_native_gamepad=\"[^\"]*\"", "enable_native_gamepad=\"2\"");
+                if (Regex.IsMatch(content, "enable_native_gamepad=\"[^\"]*\""))
+                    content = Regex.Replace(content, "enable_native_gamepad=\"[^\"]*\"", "enable_native_gamepad=\"2\"");
                 else
                     content += "\nbst.enable_native_gamepad=\"2\"";
 
                 // The instance key is inserted into the pattern unescaped. Any regex characters in
                 // it change what matches.
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.max_fps=)\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.max_fps=)\"[^\"]*\"", "$1\"240\"");
+                if (Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.max_fps=)\"[^\"]*\""))
+                    content = Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.max_fps=)\"[^\"]*\"", "$1\"240\"");
                 else
                     content += $"\nbst.instance.{instanceKey}.max_fps=\"240\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.enable_high_fps=)\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.enable_high_fps=)\"[^\"]*\"", "$1\"1\"");
+                if (Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.enable_high_fps=)\"[^\"]*\""))
+                    content = Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.enable_high_fps=)\"[^\"]*\"", "$1\"1\"");
                 else
                     content += $"\nbst.instance.{instanceKey}.enable_high_fps=\"1\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.device_profile_code=)\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.device_profile_code=)\"[^\"]*\"", "$1\"rogt\"");
+                if (Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.device_profile_code=)\"[^\"]*\""))
+                    content = Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.device_profile_code=)\"[^\"]*\"", "$1\"rogt\"");
                 else
                     content += $"\nbst.instance.{instanceKey}.device_profile_code=\"rogt\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.graphics_renderer=)\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.graphics_renderer=)\"[^\"]*\"", "$1\"gl\"");
+                if (Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.graphics_renderer=)\"[^\"]*\""))
+                    content = Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.graphics_renderer=)\"[^\"]*\"", "$1\"gl\"");
                 else
                     content += $"\nbst.instance.{instanceKey}.graphics_renderer=\"gl\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.enable_vsync=)\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.enable_vsync=)\"[^\"]*\"", "$1\"0\"");
+                if (Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.enable_vsync=)\"[^\"]*\""))
+                    content = Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.enable_vsync=)\"[^\"]*\"", "$1\"0\"");
                 else
                     content += $"\nbst.instance.{instanceKey}.enable_vsync=\"0\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.ram=)\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.ram=)\"[^\"]*\"", $"$1\"{dynamicRam}\"");
+                if (Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.ram=)\"[^\"]*\""))
+                    content = Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.ram=)\"[^\"]*\"", $"$1\"{dynamicRam}\"");
                 else
                     content += $"\nbst.instance.{instanceKey}.ram=\"{dynamicRam}\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.cpus=)\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.cpus=)\"[^\"]*\"", $"$1\"{dynamicCpu}\"");
+                if (Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.cpus=)\"[^\"]*\""))
+                    content = Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.cpus=)\"[^\"]*\"", $"$1\"{dynamicCpu}\"");
                 else
                     content += $"\nbst.instance.{instanceKey}.cpus=\"{dynamicCpu}\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.fb_width=)\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.fb_width=)\"[^\"]*\"", $"$1\"{dynamicWidth}\"");
+                if (Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.fb_width=)\"[^\"]*\""))
+                    content = Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.fb_width=)\"[^\"]*\"", $"$1\"{dynamicWidth}\"");
                 else
                     content += $"\nbst.instance.{instanceKey}.fb_width=\"{dynamicWidth}\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.fb_height=)\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.fb_height=)\"[^\"]*\"", $"$1\"{dynamicHeight}\"");
+                if (Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.fb_height=)\"[^\"]*\""))
+                    content = Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.fb_height=)\"[^\"]*\"", $"$1\"{dynamicHeight}\"");
                 else
                     content += $"\nbst.instance.{instanceKey}.fb_height=\"{dynamicHeight}\"";
 
-                if (System.Text.RegularExpressions.Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.dpi=)\"[^\"]*\""))
-                    content = System.Text.RegularExpressions.Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.dpi=)\"[^\"]*\"", "$1\"240\"");
+                if (Regex.IsMatch(content, $"(bst\\.instance\\.{instanceKey}\\.dpi=)\"[^\"]*\""))
+                    content = Regex.Replace(content, $"(bst\\.instance\\.{instanceKey}\\.dpi=)\"[^\"]*\"", "$1\"240\"");
                 else
                     content += $"\nbst.instance.{instanceKey}.dpi=\"240\"";
 
-                File.WriteAllText(target.ConfFilePath, content, new System.Text.UTF8Encoding(false));
+                File.WriteAllText(target.ConfFilePath, content, new UTF8Encoding(false));
                 return true;
             }
             catch
@@ -404,7 +403,7 @@ namespace ARES.Core.Services
         /// </summary>
         public bool SetConfValue(EmulatorInstanceInfo target, string keyName, string value, bool isInstanceSpecific = false)
         {
-            if (target == null || string.IsNullOrWhiteSpace(target.ConfFilePath) || !System.IO.File.Exists(target.ConfFilePath))
+            if (target == null || string.IsNullOrWhiteSpace(target.ConfFilePath) || !File.Exists(target.ConfFilePath))
                 return false;
 
             try
@@ -419,9 +418,9 @@ namespace ARES.Core.Services
                     string key = $"bst.instance.{instanceKey}.{keyName}";
                     // The key must begin the file or a line, and it is escaped. This stops a
                     // per-instance key from matching a longer key that ends the same way.
-                    string regExpr = $@"(^|\n)({System.Text.RegularExpressions.Regex.Escape(key)}\s*=\s*)""[^""]*""";
-                    if (System.Text.RegularExpressions.Regex.IsMatch(content, regExpr))
-                        content = System.Text.RegularExpressions.Regex.Replace(content, regExpr, $"$1$2\"{value}\"");
+                    string regExpr = $@"(^|\n)({Regex.Escape(key)}\s*=\s*)""[^""]*""";
+                    if (Regex.IsMatch(content, regExpr))
+                        content = Regex.Replace(content, regExpr, $"$1$2\"{value}\"");
                     else
                         content += $"\n{key}=\"{value}\"";
                     // A feature-level astc setting is kept in step with the instance value, but
@@ -429,9 +428,9 @@ namespace ARES.Core.Services
                     if (keyName == "astc_decoding_mode")
                     {
                         string featKey = "bst.feature.astc_decoding_mode";
-                        string featRegExpr = $@"(^|\n)({System.Text.RegularExpressions.Regex.Escape(featKey)}\s*=\s*)""[^""]*""";
-                        if (System.Text.RegularExpressions.Regex.IsMatch(content, featRegExpr))
-                            content = System.Text.RegularExpressions.Regex.Replace(content, featRegExpr, $"$1$2\"{value}\"");
+                        string featRegExpr = $@"(^|\n)({Regex.Escape(featKey)}\s*=\s*)""[^""]*""";
+                        if (Regex.IsMatch(content, featRegExpr))
+                            content = Regex.Replace(content, featRegExpr, $"$1$2\"{value}\"");
                     }
                 }
                 else
@@ -440,21 +439,21 @@ namespace ARES.Core.Services
                     // missing. This avoids a duplicate key when the setting lives under the
                     // feature prefix.
                     string key = keyName.StartsWith("qt") ? "bst.qt_renderer" : $"bst.{keyName}";
-                    string regExpr = $@"(^|\n)({System.Text.RegularExpressions.Regex.Escape(key)}\s*=\s*)""[^""]*""";
-                    if (System.Text.RegularExpressions.Regex.IsMatch(content, regExpr))
-                        content = System.Text.RegularExpressions.Regex.Replace(content, regExpr, $"$1$2\"{value}\"");
+                    string regExpr = $@"(^|\n)({Regex.Escape(key)}\s*=\s*)""[^""]*""";
+                    if (Regex.IsMatch(content, regExpr))
+                        content = Regex.Replace(content, regExpr, $"$1$2\"{value}\"");
                     else
                     {
                         string featKey = $"bst.feature.{keyName}";
-                        string featRegExpr = $@"(^|\n)({System.Text.RegularExpressions.Regex.Escape(featKey)}\s*=\s*)""[^""]*""";
-                        if (System.Text.RegularExpressions.Regex.IsMatch(content, featRegExpr))
-                            content = System.Text.RegularExpressions.Regex.Replace(content, featRegExpr, $"$1$2\"{value}\"");
+                        string featRegExpr = $@"(^|\n)({Regex.Escape(featKey)}\s*=\s*)""[^""]*""";
+                        if (Regex.IsMatch(content, featRegExpr))
+                            content = Regex.Replace(content, featRegExpr, $"$1$2\"{value}\"");
                         else
                             content += $"\n{key}=\"{value}\"";
                     }
                 }
 
-                File.WriteAllText(target.ConfFilePath, content, new System.Text.UTF8Encoding(false));
+                File.WriteAllText(target.ConfFilePath, content, new UTF8Encoding(false));
                 return true;
             }
             catch { return false; }
@@ -592,7 +591,7 @@ namespace ARES.Core.Services
         /// </summary>
         public bool RestoreCompleteConfOverclock(EmulatorInstanceInfo target)
         {
-            if (target == null || string.IsNullOrWhiteSpace(target.ConfFilePath) || !System.IO.File.Exists(target.ConfFilePath))
+            if (target == null || string.IsNullOrWhiteSpace(target.ConfFilePath) || !File.Exists(target.ConfFilePath))
                 return false;
 
             try
