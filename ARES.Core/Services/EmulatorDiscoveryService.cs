@@ -484,7 +484,7 @@ namespace ARES.Core.Services
                     {
                         candidateExe = filePath;
                         
-                        // INTELLIGENT DISCOVERY: Resolve data directory purely from executable location!
+                        // Resolve the data directory from the executable's location
                         var resolvedDataDir = ResolveDataDirFromExecutable(filePath);
                         if (!string.IsNullOrEmpty(resolvedDataDir) && Directory.Exists(resolvedDataDir))
                         {
@@ -505,11 +505,11 @@ namespace ARES.Core.Services
                         // This climbs three levels from the .bstk file, for example from
                         // ...\BlueStacks_msi5\Engine\Pie64_5\Pie64_5.bstk up to
                         // ...\BlueStacks_msi5, where the conf file is expected.
-                        var parentConf = Directory.GetParent(Directory.GetParent(Directory.GetParent(filePath)?.FullName ?? "")?.FullName ?? "")?.FullName;
-                        if (!string.IsNullOrEmpty(parentConf) && File.Exists(Path.Combine(parentConf, "bluestacks.conf")))
+                        var dataDir = Directory.GetParent(Directory.GetParent(Directory.GetParent(filePath)?.FullName ?? "")?.FullName ?? "")?.FullName;
+                        if (!string.IsNullOrEmpty(dataDir) && File.Exists(Path.Combine(dataDir, "bluestacks.conf")))
                         {
-                            candidateConf = Path.Combine(parentConf, "bluestacks.conf");
-                            candidateDir = parentConf;
+                            candidateConf = Path.Combine(dataDir, "bluestacks.conf");
+                            candidateDir = dataDir;
                         }
                     }
                 }
