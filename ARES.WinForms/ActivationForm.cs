@@ -31,8 +31,8 @@ namespace ARES.WinForms
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterScreen;
             Size = new Size(620, 440);
-            BackColor = Color.FromArgb(14, 14, 14);
-            ForeColor = Color.FromArgb(242, 242, 242);
+            BackColor = ThemeHelper.AppBackground;
+            ForeColor = ThemeHelper.TextPrimary;
             ShowInTaskbar = true;
             DoubleBuffered = true;
 
@@ -41,8 +41,8 @@ namespace ARES.WinForms
                 // The rectangle ends at Width-1 and Height-1 because a 1-pixel pen drawn at Width
                 // would fall outside the client area, and the right and bottom edges would be
                 // lost.
-                using (var bg = new Pen(Color.FromArgb(42, 42, 42), 1f))
-                    e.Graphics.DrawRectangle(bg, 0, 0, Width - 1, Height - 1);
+                using (var pen = new Pen(ThemeHelper.BorderSubtle, 1f))
+                    e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
             };
 
             // --- TITLE BAR ---
@@ -67,22 +67,22 @@ namespace ARES.WinForms
             };
             pnlTitle.Paint += (s, e) =>
             {
-                using (var by = new Pen(Color.FromArgb(36, 36, 36), 1f))
-                    e.Graphics.DrawLine(by, 0, pnlTitle.Height - 1, pnlTitle.Width, pnlTitle.Height - 1);
+                using (var pen = new Pen(Color.FromArgb(36, 36, 36), 1f))
+                    e.Graphics.DrawLine(pen, 0, pnlTitle.Height - 1, pnlTitle.Width, pnlTitle.Height - 1);
             };
 
-            var lblTtl = new Label
+            var lblTitle = new Label
             {
                 Text = "ARES // LICENSE ACTIVATION & HARDWARE BINDING",
                 UseMnemonic = false,
                 Font = new Font("Segoe UI", 9F, FontStyle.Bold),
-                ForeColor = Color.FromArgb(242, 242, 242),
+                ForeColor = ThemeHelper.TextPrimary,
                 AutoSize = false,
                 Dock = DockStyle.Left,
                 Width = 460,
                 TextAlign = ContentAlignment.MiddleLeft
             };
-            lblTtl.MouseDown += (s, e) =>
+            lblTitle.MouseDown += (s, e) =>
             {
                 if (e.Button == MouseButtons.Left)
                 {
@@ -111,7 +111,7 @@ namespace ARES.WinForms
             // anything other than OK as not activated.
             btnClose.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
 
-            pnlTitle.Controls.Add(lblTtl);
+            pnlTitle.Controls.Add(lblTitle);
             pnlTitle.Controls.Add(btnClose);
 
             // --- CONTENT AREA ---
@@ -158,8 +158,8 @@ namespace ARES.WinForms
                 Text = hwid,
                 ReadOnly = true,
                 Font = new Font("Consolas", 9.5F, FontStyle.Bold),
-                BackColor = Color.FromArgb(22, 22, 22),
-                ForeColor = Color.FromArgb(0, 200, 83),
+                BackColor = ThemeHelper.CardSurface,
+                ForeColor = ThemeHelper.AccentMint,
                 BorderStyle = BorderStyle.FixedSingle,
                 Location = new Point(24, y),
                 Size = new Size(450, 26)
@@ -214,7 +214,7 @@ namespace ARES.WinForms
             {
                 Font = new Font("Consolas", 10.5F, FontStyle.Bold),
                 BackColor = Color.FromArgb(24, 24, 24),
-                ForeColor = Color.FromArgb(242, 242, 242),
+                ForeColor = ThemeHelper.TextPrimary,
                 BorderStyle = BorderStyle.FixedSingle,
                 Location = new Point(24, y),
                 Size = new Size(572, 28)
@@ -238,7 +238,7 @@ namespace ARES.WinForms
                 Text = Environment.UserName,
                 Font = new Font("Segoe UI", 9F, FontStyle.Regular),
                 BackColor = Color.FromArgb(24, 24, 24),
-                ForeColor = Color.FromArgb(242, 242, 242),
+                ForeColor = ThemeHelper.TextPrimary,
                 BorderStyle = BorderStyle.FixedSingle,
                 Location = new Point(24, y),
                 Size = new Size(572, 26)
@@ -363,7 +363,7 @@ namespace ARES.WinForms
             if (isSuccess)
             {
                 _lblStatus.BackColor = Color.FromArgb(20, 38, 24);
-                _lblStatus.ForeColor = Color.FromArgb(0, 200, 83);
+                _lblStatus.ForeColor = ThemeHelper.AccentMint;
             }
             else if (isError)
             {
