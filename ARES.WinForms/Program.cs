@@ -80,7 +80,7 @@ namespace ARES.WinForms
                     for (int i = 0; i < 20; i++)
                     {
                         Application.DoEvents();
-                        System.Threading.Thread.Sleep(30);
+                        Thread.Sleep(30);
                     }
 
                     foreach (Control c in form.Controls)
@@ -116,7 +116,7 @@ namespace ARES.WinForms
                     for (int i = 0; i < 25; i++)
                     {
                         Application.DoEvents();
-                        System.Threading.Thread.Sleep(40);
+                        Thread.Sleep(40);
                     }
 
                     using (var bmp = new System.Drawing.Bitmap(form.Width, form.Height))
