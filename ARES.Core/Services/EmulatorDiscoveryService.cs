@@ -442,16 +442,16 @@ namespace ARES.Core.Services
                     if (drive.IsReady)
                     {
                         var root = drive.RootDirectory.FullName;
-                        var potential1 = Path.Combine(root, "ProgramData", folderName);
-                        if (Directory.Exists(potential1) && File.Exists(Path.Combine(potential1, "bluestacks.conf")))
+                        var programDataPath = Path.Combine(root, "ProgramData", folderName);
+                        if (Directory.Exists(programDataPath) && File.Exists(Path.Combine(programDataPath, "bluestacks.conf")))
                         {
-                            return potential1;
+                            return programDataPath;
                         }
 
-                        var potential2 = Path.Combine(root, folderName);
-                        if (Directory.Exists(potential2) && File.Exists(Path.Combine(potential2, "bluestacks.conf")))
+                        var rootPath = Path.Combine(root, folderName);
+                        if (Directory.Exists(rootPath) && File.Exists(Path.Combine(rootPath, "bluestacks.conf")))
                         {
-                            return potential2;
+                            return rootPath;
                         }
                     }
                 }
